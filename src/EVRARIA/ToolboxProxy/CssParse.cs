@@ -45,7 +45,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                 // both kept.
                 if (!_images.Contains(tempstr))
                 {
-                    HPDebug.DebugOutput.WriteLine("CssParse : adding img : {0}", VerbosityLevel.Verbose, tempstr );
+                    DebugOutput.WriteLine("CssParse : adding img : {0}", VerbosityLevel.Verbose, tempstr );
                     _images.Add(tempstr);
                 }
             }

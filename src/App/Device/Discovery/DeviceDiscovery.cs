@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Net;
 using System.Net.Sockets;
-using TCPIPPortNetSDIClient;
 using Com.HP.App.HPTools.HPDebug;
 
 namespace Com.HP.App.Device.Discovery
