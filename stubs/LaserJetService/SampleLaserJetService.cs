@@ -21,6 +21,7 @@ namespace Com.HP.App.HPToolkit
 
         private readonly string m_pagesFolder;
         private bool m_reachable;
+        private bool m_announced;
 
         #endregion
 
@@ -32,6 +33,7 @@ namespace Com.HP.App.HPToolkit
         {
             m_pagesFolder = pagesFolder;
             m_reachable = Directory.Exists(pagesFolder);
+            m_announced = m_reachable;
             Password = password;
         }
 
@@ -66,16 +68,18 @@ namespace Com.HP.App.HPToolkit
             DebugOutput.WriteLine("SampleLaserJetService :: {0} {1} for {2}", VerbosityLevel.Verbose, method, uri, devGuid);
             DeviceResponse response = new DeviceResponse();
 
-            bool reachable = Directory.Exists(m_pagesFolder);
-            if (reachable != m_reachable)
+            // A change that the last request found is announced before the next one, as the service
+            // announces it on its own after the device's answer.
+            if (m_announced != m_reachable)
             {
-                m_reachable = reachable;
+                m_announced = m_reachable;
                 if (DeviceConnectionStateEvent != null)
                 {
-                    DeviceConnectionStateEvent(devGuid, reachable ? ServiceCommunicator.ConnectionState.CONNECTED : ServiceCommunicator.ConnectionState.DISCONNECTED);
+                    DeviceConnectionStateEvent(devGuid, m_reachable ? ServiceCommunicator.ConnectionState.CONNECTED : ServiceCommunicator.ConnectionState.DISCONNECTED);
                 }
             }
-            if (!reachable)
+            m_reachable = Directory.Exists(m_pagesFolder);
+            if (!m_reachable)
             {
                 response.ResponseCode = (HttpStatusCode)904;
                 return response;

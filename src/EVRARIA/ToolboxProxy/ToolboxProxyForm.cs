@@ -138,14 +138,6 @@ namespace Com.HP.EVRARIA.ToolboxProxy
         }
 
         /// <summary>
-        /// Hands a navigation to the presenter, a file: URL as its local path.
-        /// </summary>
-        internal void NavigateTo(Uri url)
-        {
-            ShowPage(url.IsFile ? url.LocalPath : url.OriginalString, string.Empty);
-        }
-
-        /// <summary>
         /// Hands a form's submit to the presenter, its fields url-encoded.
         /// </summary>
         internal void SubmitForm(string action, IEnumerable<KeyValuePair<string, string>> fields)
@@ -158,7 +150,10 @@ namespace Com.HP.EVRARIA.ToolboxProxy
             ShowPage(action, String.Join("&", pairs.ToArray()));
         }
 
-        private void ShowPage(string uri, string data)
+        /// <summary>
+        /// Shows the page at uri, or the answer to the data posted to it, asking for the password on a 401.
+        /// </summary>
+        internal void ShowPage(string uri, string data)
         {
             _showError = new CErrorData();
             string file = _presenter.GetWebPageFromUrl(uri, data, false);
@@ -194,7 +189,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                 return;
             }
             e.Cancel = true;
-            NavigateTo(e.Url);
+            ShowPage(e.Url.IsFile ? e.Url.LocalPath : e.Url.OriginalString, string.Empty);
         }
 
         private void _browser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
