@@ -77,6 +77,7 @@ namespace ToolboxProxy.Tests
         {
             _form.Dispose();
             Directory.Delete(_cache, true);
+            Directory.Delete(_pages, true);
         }
 
         private string Cached(string name)
