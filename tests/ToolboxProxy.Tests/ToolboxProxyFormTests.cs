@@ -17,6 +17,7 @@ namespace ToolboxProxy.Tests
     {
         public string SavePath = string.Empty;
         public int PasswordAsked;
+        public readonly Queue<string> Passwords = new Queue<string>();
         public readonly List<int> ShownOnThreads = new List<int>();
 
         public AnsweredProxyForm(ClientDevice device, IHPLaserJetService hsc) : base(device, hsc)
@@ -32,7 +33,7 @@ namespace ToolboxProxy.Tests
         {
             PasswordAsked++;
             user = "admin";
-            password = "secret";
+            password = Passwords.Count > 0 ? Passwords.Dequeue() : "secret";
             return true;
         }
 
@@ -151,6 +152,26 @@ namespace ToolboxProxy.Tests
             _form.ShowPage(Cached(StatusFile), string.Empty);
 
             Assert.Equal(1, _form.PasswordAsked);
+            Assert.Equal(0, _form._showError.errCode);
+            Assert.Contains("Sleep mode", File.ReadAllText(Cached(StatusFile)));
+        }
+
+        [Fact]
+        public void AWrongPasswordEndsAsA401AndTheRightOneShowsTheNextPage()
+        {
+            _form.Show();
+            _service.Password = "secret";
+            _form.Passwords.Enqueue("wrong");
+
+            _form.ShowPage(Cached(StatusFile), string.Empty);
+
+            Assert.Equal(401, _form._showError.errCode);
+            Assert.False(_form.IsDisposed);
+
+            ChangePage("info_deviceStatus.html", "Sleep mode");
+            _form.ShowPage(Cached(StatusFile), string.Empty);
+
+            Assert.Equal(2, _form.PasswordAsked);
             Assert.Equal(0, _form._showError.errCode);
             Assert.Contains("Sleep mode", File.ReadAllText(Cached(StatusFile)));
         }

@@ -1171,7 +1171,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 			if (_400Err)
 			{
 				//check if need password
-				if (_pwd != string.Empty)
+				if (_pwd != string.Empty && _xmlObjects.Password != _pwd)
 				{
 					_xmlObjects.Password = _pwd;
 					if (_filesRetrieved.Contains(filenametoSave))
