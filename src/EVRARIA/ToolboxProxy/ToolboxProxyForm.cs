@@ -183,7 +183,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 
         private void _browser_Navigating(object sender, WebBrowserNavigatingEventArgs e)
         {
-            if (_navigatingToFile)
+            if (_navigatingToFile || _browser.ReadyState != WebBrowserReadyState.Complete)
             {
                 _navigatingToFile = false;
                 return;
@@ -194,6 +194,10 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 
         private void _browser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
+            if (_browser.ReadyState != WebBrowserReadyState.Complete)
+            {
+                return;
+            }
             foreach (HtmlElement form in _browser.Document.Forms)
             {
                 HtmlElement submitted = form;
