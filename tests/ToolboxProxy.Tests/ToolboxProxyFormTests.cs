@@ -177,6 +177,26 @@ namespace ToolboxProxy.Tests
         }
 
         [Fact]
+        public void AFormPostRefusedWithThePasswordTheWindowHoldsEndsAndTheNextOneGoesThrough()
+        {
+            _form.Show();
+            _service.Password = "secret";
+            _form.ShowPage(Cached(StatusFile), string.Empty);
+            _service.Password = "changed";
+            KeyValuePair<string, string>[] fields = { new KeyValuePair<string, string>("DeviceName", "Hall printer 3") };
+
+            _form.SubmitForm("set_config.html?tab=Settings", fields);
+
+            Assert.False(_form.IsDisposed);
+            Assert.Null(_service.PostedData);
+
+            _service.Password = "secret";
+            _form.SubmitForm("set_config.html?tab=Settings", fields);
+
+            Assert.Equal("DeviceName=Hall%20printer%203", _service.PostedData);
+        }
+
+        [Fact]
         public void ACertificateLinkIsSavedWhereTheWindowSaid()
         {
             _form.Show();

@@ -377,7 +377,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 				DebugOutput.WriteLine("PostRequest :: ERROR posting data, try to get webpage", DebugOutput.minimal);
 				filename = string.Empty;
 			}
-			if (_400Err && _pwd != string.Empty )
+			if (_400Err && _pwd != string.Empty && _xmlObjects.Password != _pwd)
 			{
 				_xmlObjects.Password = _pwd;
 				filename = PostRequest(uri, data, filename);
