@@ -156,18 +156,17 @@ int SDI_getIPAddress(int iDeviceIndex, char *addr, unsigned int bufSize, unsigne
     return err;
 }
 
+/* Gives the number of addresses and, when they all fit in addrList, the number copied; else none. */
 int SDI_getIPv6Addresses(int iDeviceIndex, char *addrList, unsigned int bufSize, unsigned int *numAddresses, unsigned int *numCopied)
 {
+    unsigned int sizeNeeded;
     int err;
     if (iDeviceIndex < 0 || iDeviceIndex >= s_numDevices)
     {
         return SDI_INVALID_INDEX;
     }
     *numAddresses = s_numIPv6;
-    err = CopyOut(s_ipv6, addrList, bufSize, numCopied);
-    if (err == SDI_SUCCESS)
-    {
-        *numCopied = s_numIPv6;
-    }
+    err = CopyOut(s_ipv6, addrList, bufSize, &sizeNeeded);
+    *numCopied = (err == SDI_SUCCESS) ? s_numIPv6 : 0;
     return err;
 }

@@ -98,7 +98,7 @@ namespace ToolboxProxy.Tests
         }
 
         [Fact]
-        public void MacAndIPComeFromTheSoapSettingsFileWhenItIsNotBinary()
+        public void MacAndIPComeFromTheSoapSettingsFileWhenItIsNotBinaryAndHoldsNoOtherTypes()
         {
             InstallPrinter("Afn Soap", "IP_192.0.2.12", "Afn Driver");
             Hashtable settings = new Hashtable();
@@ -112,6 +112,21 @@ namespace ToolboxProxy.Tests
 
             Assert.Equal("00:1B:2C:3D:4E:12", afn.GetMacAddress("Afn Soap"));
             Assert.Equal("192.0.2.12", afn.GetIpAddress("Afn Soap"));
+
+            // A file holding other types is read neither way, and the port monitors are asked.
+            settings["Adapter"] = new HPLaserJetService.Adapter();
+            using (FileStream stream = File.Create(MockSettingsFile("IP_192.0.2.12")))
+            {
+                new SoapFormatter().Serialize(stream, settings);
+            }
+            Assert.Null(afn.GetMacAddress("Afn Soap"));
+            Assert.Equal("", afn.GetIpAddress("Afn Soap"));
+            using (FileStream stream = File.Create(MockSettingsFile("IP_192.0.2.12")))
+            {
+                new BinaryFormatter().Serialize(stream, settings);
+            }
+            Assert.Null(afn.GetMacAddress("Afn Soap"));
+            Assert.Equal("", afn.GetIpAddress("Afn Soap"));
         }
 
         [Fact]

@@ -45,7 +45,7 @@ namespace ToolboxProxy.Tests
         }
 
         [Fact]
-        public void GetIPAddress_GivesTheFirstIPv6AddressWhenTheMACHasNoIPv4Neighbour()
+        public void GetIPAddress_GivesTheFirstIPv6AddressWhenTheMACHasNoIPv4NeighbourElseNull()
         {
             WriteNeighbourTable(
                 "2001:db8::40 dev eth0 lladdr 00:1b:2c:3d:4e:5f REACHABLE",
@@ -53,6 +53,9 @@ namespace ToolboxProxy.Tests
             DeviceDiscovery discovery = new DeviceDiscovery(new RBacabodMarshaller());
 
             Assert.Equal("2001:db8::40", discovery.GetIPAddress("001B2C3D4E5F"));
+
+            WriteNeighbourTable("0.0.0.0 dev eth0 lladdr 00:1b:2c:3d:4e:5f REACHABLE");
+            Assert.Null(discovery.GetIPAddress("001B2C3D4E5F"));
         }
     }
 }

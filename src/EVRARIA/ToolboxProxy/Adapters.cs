@@ -58,9 +58,27 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                 typeToDeserialize = Type.GetType(String.Format("{0}, {1}", "Com.HP.EVRARIA.ToolboxProxy.Adapter", executingAssemblyFullName));
             }
 
-            // Any other type name gives null, which leaves resolution to the formatter's default
-            // handling.
+            // Any other type name is refused, so a settings file can make no other type.
+            if (typeToDeserialize == null)
+            {
+                throw new SerializationException("Type not allowed in the settings file: " + typeName);
+            }
             return typeToDeserialize;
+        }
+    }
+
+    /// <summary>
+    /// Lets a SOAP settings file hold only its Hashtable of strings.
+    /// </summary>
+    internal sealed class UseSettingsHashtableOnly : SerializationBinder
+    {
+        public override Type BindToType(String assemblyName, String typeName)
+        {
+            if (typeName != typeof(System.Collections.Hashtable).FullName)
+            {
+                throw new SerializationException("Type not allowed in the settings file: " + typeName);
+            }
+            return typeof(System.Collections.Hashtable);
         }
     }
 }

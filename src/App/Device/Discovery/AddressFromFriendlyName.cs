@@ -100,6 +100,7 @@ namespace Com.HP.App.Device.Discovery
                     try
                     {
                         SoapFormatter formatter = new SoapFormatter();
+                        formatter.Binder = new UseSettingsHashtableOnly();
                         Hashtable settings = (Hashtable)formatter.Deserialize(settingsFileStream);
                         if (settings != null && settings.ContainsKey("MacAddress"))
                         {
@@ -325,6 +326,7 @@ namespace Com.HP.App.Device.Discovery
                     if (settingsFileStream != null && settingsFileStream.CanRead)
                     {
                         SoapFormatter formatter = new SoapFormatter();
+                        formatter.Binder = new UseSettingsHashtableOnly();
                         Hashtable settings = (Hashtable)formatter.Deserialize(settingsFileStream);
                         if (settings != null && settings.ContainsKey("IPAddress"))
                         {

@@ -124,6 +124,11 @@ namespace Com.HP.App.Device.Discovery
                     if (string.IsNullOrEmpty(ipAddress) || ipAddress == "0.0.0.0")
                     {
                         DebugOutput.WriteLine("Attempting to aquire an IPV6 address", VerbosityLevel.Info);
+                        // The unspecified address is no device address: null unless an IPv6 one is found.
+                        if (ipAddress == "0.0.0.0")
+                        {
+                            ipAddress = null;
+                        }
                         uint numAvailable = 0;
                         err = m_rBacabod.GetIPv6Addresses(0, null, 0, out numAvailable, out numCopied);
                         if ((err != SDIERR.SDI_SUCCESS) && (err != SDIERR.SDI_NOT_ENOUGH_CHAR_SPACE))
@@ -134,10 +139,12 @@ namespace Com.HP.App.Device.Discovery
                         }
 
                         DebugOutput.WriteLine("GetIPv6Address numCopied {0}", VerbosityLevel.Info, numCopied);
-                        if (numCopied > 0)
+                        if (numAvailable > 0)
                         {
-                            uint bufLength = numCopied;
-                            StringBuilder ipAddressSb = new StringBuilder((int)numCopied);
+                            // The size query gives only the number of addresses (numCopied counts those
+                            // copied); each takes at most 45 characters and a separator.
+                            uint bufLength = numAvailable * 46;
+                            StringBuilder ipAddressSb = new StringBuilder((int)bufLength);
                             err = m_rBacabod.GetIPv6Addresses(0, ipAddressSb, bufLength, out numAvailable, out numCopied);
                             if (err != 0)
                             {
