@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Com.HP.App.HPToolkit;
 using Com.HP.App.HPToolkit.HPDevice;
 using Com.HP.EVRARIA.ToolboxProxy;
+using Com.HP.EVRARIA.ToolboxProxyLib;
 using Xunit;
 
 namespace ToolboxProxy.Tests
@@ -13,12 +14,12 @@ namespace ToolboxProxy.Tests
     /// <summary>
     /// The proxy window with its dialogs answered by the test.
     /// </summary>
-    internal class AnsweredProxyForm : ToolboxProxyForm
+    internal class AnsweredProxyForm : ToolboxProxyForm, IToolboxProxyDataView
     {
         public string SavePath = string.Empty;
         public int PasswordAsked;
         public readonly Queue<string> Passwords = new Queue<string>();
-        public readonly List<int> ShownOnThreads = new List<int>();
+        public readonly List<int> FileSetOnThreads = new List<int>();
 
         public AnsweredProxyForm(ClientDevice device, IHPLaserJetService hsc) : base(device, hsc)
         {
@@ -37,10 +38,17 @@ namespace ToolboxProxy.Tests
             return true;
         }
 
-        protected override void ShowFile(string file)
+        /// <summary>
+        /// Records the thread that the presenter sets the file shown from.
+        /// </summary>
+        string IToolboxProxyDataView._file
         {
-            ShownOnThreads.Add(Thread.CurrentThread.ManagedThreadId);
-            base.ShowFile(file);
+            get { return _file; }
+            set
+            {
+                FileSetOnThreads.Add(Thread.CurrentThread.ManagedThreadId);
+                _file = value;
+            }
         }
     }
 
@@ -129,16 +137,15 @@ namespace ToolboxProxy.Tests
             Assert.Equal("DeviceName=Front%20desk%20%26%20hall", _service.PostedData);
             Assert.Equal(answer, _form._file);
 
-            int shown = _form.ShownOnThreads.Count;
             ChangePage("set_config.html", "Saved");
-            for (int i = 0; i < 100 && _form.ShownOnThreads.Count == shown; i++)
+            for (int i = 0; i < 100 && _form.FileSetOnThreads.Count == 0; i++)
             {
                 Thread.Sleep(20);
                 Application.DoEvents();
             }
             _form.ShowPage(Cached(StatusFile), string.Empty);
 
-            Assert.Equal(Thread.CurrentThread.ManagedThreadId, _form.ShownOnThreads[shown]);
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, _form.FileSetOnThreads[0]);
             Assert.Contains("Saved", File.ReadAllText(answer));
         }
 

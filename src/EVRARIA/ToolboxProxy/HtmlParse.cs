@@ -250,7 +250,8 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                     indexOfStart = 0;
                 }
 
-                if (indexOfEnd == -1)
+                // With no quote, or only one, the value runs to the end.
+                if (indexOfEnd < indexOfStart)
                 {
                     indexOfEnd = str.Length;
                 }
@@ -259,8 +260,6 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                 // help.html is taken.
                 int Count = indexOfEnd - indexOfStart;
 
-                // With only one quote, start is past end and Count is negative, which throws; the
-                // constructor's catch then logs it.
                 string strTemp = str.Substring(indexOfStart, Count);
 
                 if (strTemp.Length > 0)
@@ -332,7 +331,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                                 else
                                 {
                                     // standard image tag format '<img src="/PrebootApp/images/tab3down.gif">'
-                                    int idxSp = tempHtml.IndexOf(" ");
+                                    int idxSp = tempHtml.IndexOfAny(" >".ToCharArray());
                                     if (idxSp != -1)
                                     {
                                         tempImgFilename = tempHtml.Substring(0, idxSp);
@@ -344,7 +343,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                                     }
                                 }
 
-                                if (!_links.Contains(tempImgFilename))
+                                if (tempImgFilename.Length > 0 && !_links.Contains(tempImgFilename))
                                 {
                                     // add to images/links array
                                     _links.Add(tempImgFilename);
@@ -388,7 +387,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                                 else
                                 {
                                     // standard reference tag '<a href="/PrebootApp/images/tab3down.gif">'
-                                    int idxSp = tempHtml.IndexOf(" ");
+                                    int idxSp = tempHtml.IndexOfAny(" >".ToCharArray());
                                         
                                     if (idxSp != -1)
                                     {
@@ -404,7 +403,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 
                                 // Anchors found in scripts go to References, not Links, as with
                                 // GetReferences.
-                                if (!_references.Contains(tempRefFilename))
+                                if (tempRefFilename.Length > 0 && !_references.Contains(tempRefFilename))
                                 {
                                     // add to images/references array
                                     _references.Add(tempRefFilename);

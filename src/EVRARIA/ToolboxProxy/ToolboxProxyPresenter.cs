@@ -197,7 +197,8 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 				retUri = uri.Substring(0, idx);
 				string interval = uri.Substring(idx);
 				interval = interval.Replace(REFRESHTIMER, "");
-				_timerInterval = Int32.Parse(interval);
+				// the value ends where a further parameter starts; one that can't be read gives 0
+				Int32.TryParse(interval.Split('&', '%')[0], out _timerInterval);
 				if (_timerInterval <= 0)
 				{
 					// set default value of 1 sec if <= 0
@@ -638,6 +639,8 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 			// set up timer
 			_refreshTimer = new System.Timers.Timer(_timerInterval);
 			_refreshTimer.Elapsed += new System.Timers.ElapsedEventHandler(_refreshTimer_Elapsed);
+			// raise it on the view's thread, which also navigates and shares the lists of files
+			_refreshTimer.SynchronizingObject = _view as System.ComponentModel.ISynchronizeInvoke;
 
 			DisplayingOldPages = false;
 			DisplayingWebProxy = false;
@@ -1147,6 +1150,8 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                 catch (Exception e)
                 {
                     DebugOutput.WriteLine("GetRequest :: Exception caught in GetRequest: {0} {1}", DebugOutput.minimal, new object[] {e.Message, e.StackTrace});
+                    // not retrieved, so get it again next time
+                    _filesRetrieved.Remove(filenametoSave);
                 }
 			} // not in filesretrieved
 			else
@@ -1508,6 +1513,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 			}
 			if (!s.StartsWith(MOTW))
 			{
+				write = true;
 				s = MOTW + s;
 			}
 
