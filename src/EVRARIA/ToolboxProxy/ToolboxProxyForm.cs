@@ -125,7 +125,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
         /// <summary>
         /// Shows a cached file in the browser.
         /// </summary>
-        protected virtual void ShowFile(string file)
+        private void ShowFile(string file)
         {
             if (String.IsNullOrEmpty(file))
             {
