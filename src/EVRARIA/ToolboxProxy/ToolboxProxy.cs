@@ -37,7 +37,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
         /// <returns>Device details and status</returns>
         public Com.HP.EVRARIA.InstanceFinderLib.DeviceList GetDevice(string driverName, string portName, Com.HP.App.HPToolkit.HPDevice.IEnumerateClientDeviceList ecd)
         {
-            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDevice: called with driverName name {0} and portname {1}", 3, driverName, portName);
+            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDevice: called with driverName name {0} and portname {1}", HPTools.HPDebug.DebugOutput.detailed, driverName, portName);
             // Null arguments are not checked, so a null driver or port name throws here instead of
             // returning null.
             if (driverName.Length <= 0 || portName.Length <= 0)
@@ -51,7 +51,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
             // records the service instance.
             Com.HP.EVRARIA.InstanceFinderLib.DeviceList deviceList = new Com.HP.EVRARIA.InstanceFinderLib.DeviceList(driverName, portName, ecd);
 
-            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDevice: ecd is {0}", 3, deviceList.GetDeviceList());
+            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDevice: ecd is {0}", HPTools.HPDebug.DebugOutput.detailed, deviceList.GetDeviceList());
 
             // Only the first service instance is kept, so later lookups reuse the one from the
             // first device list unless the property setter replaces it.
@@ -76,7 +76,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
         /// <returns>Device details and status</returns>
         public Com.HP.EVRARIA.InstanceFinderLib.DeviceList GetDevice(string friendlyName, bool useFallback, string drivername, Com.HP.App.HPToolkit.HPDevice.IEnumerateClientDeviceList ecd)
         {
-            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDevice: called with friendly name {0}", 4, friendlyName);
+            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDevice: called with friendly name {0}", HPTools.HPDebug.DebugOutput.verbose, friendlyName);
             // Only the friendly name is required; the driver name is passed on unchecked and is
             // used only when the device list falls back to it.
             if (friendlyName.Length <= 0)
@@ -116,7 +116,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
         /// <returns>Exit code: 0=successful, else -1</returns>
         public int LaunchNetworkedToolbox(Com.HP.App.HPToolkit.HPDevice.ClientDevice device)
         {
-            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: called", 4);
+            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: called", HPTools.HPDebug.DebugOutput.verbose);
             int nExitCode = 0;
 
             // A null device, a disconnected device and a missing address all return -1; only a
@@ -129,19 +129,19 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 
             if (device.IsConnected)
             {
-                HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: device is connected", 4);
+                HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: device is connected", HPTools.HPDebug.DebugOutput.verbose);
                 bool okToLaunch = false;
                 String finalURL = "http://";
                 String deviceNetworkAddress = GetDefaultNetworkAddress(device);
                 if (deviceNetworkAddress != null && !deviceNetworkAddress.Equals(string.Empty))
                 {
-                    HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: device.DefaultIpAddress is {0}", 3, device.DefaultIpAddress);
-                    HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: device.DefaultNetworkAddress is {0}", 3, deviceNetworkAddress);
+                    HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: device.DefaultIpAddress is {0}", HPTools.HPDebug.DebugOutput.detailed, device.DefaultIpAddress);
+                    HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: device.DefaultNetworkAddress is {0}", HPTools.HPDebug.DebugOutput.detailed, deviceNetworkAddress);
                     // A colon is taken to mean an IPv6 literal, so a host name with a port suffix
                     // would also be bracketed here.
                     if (deviceNetworkAddress.Contains(":")) //indicates it is ipv6
                     {
-                        HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: contains : so ipv6", 4);
+                        HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: contains : so ipv6", HPTools.HPDebug.DebugOutput.verbose);
                         //Scrub %25 for ipv6
                         String scrubbedPercent = deviceNetworkAddress;
                         // An address already holding the escaped "%25" zone marker is left as it
@@ -172,7 +172,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                     {
                         finalURL = finalURL + deviceNetworkAddress;
                     }
-                    HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: final url to use is {0}", 3, finalURL);
+                    HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: final url to use is {0}", HPTools.HPDebug.DebugOutput.detailed, finalURL);
                     okToLaunch = true;
                 }
                 else
@@ -183,7 +183,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 
                 if (okToLaunch)
                 {
-                    HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: okToLaunch DefaultBrowser with url {0}", 1, finalURL);
+                    HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::LaunchNetworkedToolbox: okToLaunch DefaultBrowser with url {0}", HPTools.HPDebug.DebugOutput.minimal, finalURL);
                     // The launch result is not checked, so a browser failure still returns 0.
                     HPTools.OSUtils.LaunchDefaultBrowser(finalURL);
 
@@ -208,7 +208,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
         /// <returns>The network address of the device, or empty if none was found.</returns>
         private String GetDefaultNetworkAddress(Com.HP.App.HPToolkit.HPDevice.ClientDevice device)
         {
-            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDefaultNetworkAddress: Enter ", 1);
+            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDefaultNetworkAddress: Enter ", HPTools.HPDebug.DebugOutput.minimal);
 
             HPTools.HPDebug.DebugOutput.WriteLine("      : device.DefaultIpAddress {0}", 5, device.DefaultIpAddress);
             HPTools.HPDebug.DebugOutput.WriteLine("      : device.DefaultNetworkAddress {0}", 5, device.DefaultNetworkAddress);
@@ -237,7 +237,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
             }
             catch (RegKeyNotFoundException exc)
             {
-                HPTools.HPDebug.DebugOutput.WriteLine("RegKeyNotFoundException caught {0}", 1, exc.Message);
+                HPTools.HPDebug.DebugOutput.WriteLine("RegKeyNotFoundException caught {0}", HPTools.HPDebug.DebugOutput.minimal, exc.Message);
             }
 
             String returnAdd = string.Empty;
@@ -246,12 +246,12 @@ namespace Com.HP.EVRARIA.ToolboxProxy
             // lookup path is taken instead.
             if (cacheSetting == 1 && device.DefaultNetworkAddress != null && device.DefaultNetworkAddress.Length > 0)
             {
-                HPTools.HPDebug.DebugOutput.WriteLine(@"Found value 1 in HLKM\{0}\{1}", 3, DefaultNetwAddRegPath, "UseDeviceDefaultNetwAddress");
+                HPTools.HPDebug.DebugOutput.WriteLine(@"Found value 1 in HLKM\{0}\{1}", HPTools.HPDebug.DebugOutput.detailed, DefaultNetwAddRegPath, "UseDeviceDefaultNetwAddress");
                 return device.DefaultNetworkAddress;
             }
             else
             {
-                HPTools.HPDebug.DebugOutput.WriteLine(@"Did not find value 1 in HLKM\{0}\{1}, reading LJSettings file", 3, DefaultNetwAddRegPath, "UseDeviceDefaultNetwAddress");
+                HPTools.HPDebug.DebugOutput.WriteLine(@"Did not find value 1 in HLKM\{0}\{1}, reading LJSettings file", HPTools.HPDebug.DebugOutput.detailed, DefaultNetwAddRegPath, "UseDeviceDefaultNetwAddress");
 
                 // get the IP address for the printer
                 //
@@ -263,7 +263,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                 if (deviceMacAddress != null)
                 {
                     returnAdd = afn.GetPersistedIPAddressFromLJServiceSettingsFile();
-                    HPTools.HPDebug.DebugOutput.WriteLine(@"GetPersistedIPAddressFromLJServiceSettingsFile: [{0}]", 3, returnAdd);
+                    HPTools.HPDebug.DebugOutput.WriteLine(@"GetPersistedIPAddressFromLJServiceSettingsFile: [{0}]", HPTools.HPDebug.DebugOutput.detailed, returnAdd);
 
                     // Discovery runs only when no saved address exists, because it is the slowest
                     // source.
@@ -278,10 +278,10 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                         // empty string goes on to the default-address fallback below.
                         if (returnAdd == null)
                         {
-                            HPTools.HPDebug.DebugOutput.WriteLine(@"No IP address found for MAC address: {0}", 3, deviceMacAddress);
-                            HPTools.HPDebug.DebugOutput.WriteLine(@"Trying IP address from LJ Service settings file...", 3);
+                            HPTools.HPDebug.DebugOutput.WriteLine(@"No IP address found for MAC address: {0}", HPTools.HPDebug.DebugOutput.detailed, deviceMacAddress);
+                            HPTools.HPDebug.DebugOutput.WriteLine(@"Trying IP address from LJ Service settings file...", HPTools.HPDebug.DebugOutput.detailed);
                             returnAdd = afn.GetIpAddress(device.FriendlyName);
-                            HPTools.HPDebug.DebugOutput.WriteLine(@"IP address from LJ Service settings file: {0}", 3, returnAdd);
+                            HPTools.HPDebug.DebugOutput.WriteLine(@"IP address from LJ Service settings file: {0}", HPTools.HPDebug.DebugOutput.detailed, returnAdd);
                         }
                     }
                 }
@@ -289,7 +289,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                 // This fallback also covers a null MAC address, where no lookup ran at all.
                 if ((returnAdd == null) || (returnAdd == string.Empty))
                 {
-                    HPTools.HPDebug.DebugOutput.WriteLine(@"No IP address found again.. assuming DefaultNetworkAddress", 3);
+                    HPTools.HPDebug.DebugOutput.WriteLine(@"No IP address found again.. assuming DefaultNetworkAddress", HPTools.HPDebug.DebugOutput.detailed);
 
                     if (device.DefaultNetworkAddress != null && device.DefaultNetworkAddress.Length > 0)
                     {
@@ -305,7 +305,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                 }
             }
 
-            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDefaultNetworkAddress: Exit ", 1);
+            HPTools.HPDebug.DebugOutput.WriteLine("ToolboxProxy::GetDefaultNetworkAddress: Exit ", HPTools.HPDebug.DebugOutput.minimal);
             return returnAdd;
         }
 

@@ -342,14 +342,14 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 									ParseWebPages(pfilename);
 									if (_filesToParse.Contains(pfilename))
 									{
-										DebugOutput.WriteLine("PostRequest :: _filesToParse --> Removing {0}", 4, new object[] {pfilename});
+										DebugOutput.WriteLine("PostRequest :: _filesToParse --> Removing {0}", DebugOutput.verbose, new object[] {pfilename});
 										_filesToParse.Remove(pfilename);
 									}
 									Convert2FinalReferences(pfilename);
 								}
 								else
 								{
-									DebugOutput.WriteLine ("PostRequest :: Already Parsed file *n* : {0}", 4, new object[] { pfilename });
+									DebugOutput.WriteLine ("PostRequest :: Already Parsed file *n* : {0}", DebugOutput.verbose, new object[] { pfilename });
 								}
                                 if (_isTimerNeeded)
                                 {
@@ -686,13 +686,13 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 				ParseWebPages(_timerFilename);
 				if (_filesToParse.Contains(_timerFilename))
 				{
-					DebugOutput.WriteLine("_refreshTimer_Elapsed :: _filesToParse --> Removing {0}", 4, new object[] {_timerFilename});
+					DebugOutput.WriteLine("_refreshTimer_Elapsed :: _filesToParse --> Removing {0}", DebugOutput.verbose, new object[] {_timerFilename});
 					_filesToParse.Remove(_timerFilename);
 				}
 			}
 			else
 			{
-				DebugOutput.WriteLine ("_refreshTimer_Elapsed :: Already Parsed file *n* : {0}", 4, new object[] { _timerFilename });
+				DebugOutput.WriteLine ("_refreshTimer_Elapsed :: Already Parsed file *n* : {0}", DebugOutput.verbose, new object[] { _timerFilename });
 			}
 			Convert2FinalReferences(_timerFilename);
 
@@ -1082,7 +1082,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 
 		public bool GetRequest(string uri, string filenametoSave)
 		{
-			DebugOutput.WriteLine ("GetRequest :: Uri: {0} Filename : {1}", 4, new object[] {uri, filenametoSave });
+			DebugOutput.WriteLine ("GetRequest :: Uri: {0} Filename : {1}", DebugOutput.verbose, new object[] {uri, filenametoSave });
 			bool status = false;
 
 			bool _400Err = false;
@@ -1198,7 +1198,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 			//save this file
 			DebugOutput.WriteLine ("ParseWebPages :: _filesParsed *1* --> Adding {0}", DebugOutput.verbose, new object[] {filetoParse});
 			_filesParsed.Add(filetoParse);
-			DebugOutput.WriteLine ("ParseWebPages :: Parsing file : {0}", 4, new object[] {filetoParse});
+			DebugOutput.WriteLine ("ParseWebPages :: Parsing file : {0}", DebugOutput.verbose, new object[] {filetoParse});
 
 			HtmlParse p = new HtmlParse(filetoParse);
 			if (p != null)
@@ -1351,7 +1351,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 				retUri += uri;
 			}
 
-			DebugOutput.WriteLine ("GetURIfromFilename :: converts {0} to {1}", 4, new object[] { filename, retUri });
+			DebugOutput.WriteLine ("GetURIfromFilename :: converts {0} to {1}", DebugOutput.verbose, new object[] { filename, retUri });
 
 			return retUri;
 		}

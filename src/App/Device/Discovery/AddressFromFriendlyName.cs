@@ -57,10 +57,10 @@ namespace Com.HP.App.Device.Discovery
         public string GetMacAddress(string printerFriendlyName)
         {
             // Retrieve the port that corresponds to this printer.
-            DebugOutput.WriteLine("Retrieving port for printer friendly name: {0}", 1, printerFriendlyName);
+            DebugOutput.WriteLine("Retrieving port for printer friendly name: {0}", DebugOutput.minimal, printerFriendlyName);
             string printerNameRegPath = Path.Combine(PrintersRegPath, printerFriendlyName);
             string portName = m_registry.ReadStringValue(RegistryHive.HKEY_LOCAL_MACHINE, printerNameRegPath, "Port");
-            DebugOutput.WriteLine("Port name: {0}", 3, portName);
+            DebugOutput.WriteLine("Port name: {0}", DebugOutput.detailed, portName);
             string macAddress = null;
 
             if (portName != null)
@@ -107,19 +107,19 @@ namespace Com.HP.App.Device.Discovery
                             macAddress = (string)settings["MacAddress"];
                             if (null != macAddress)
                             {
-                                DebugOutput.WriteLine("MAC address found in SOAP file: {0}", 3, macAddress);
+                                DebugOutput.WriteLine("MAC address found in SOAP file: {0}", DebugOutput.detailed, macAddress);
                                 return macAddress;
                             }
                         }
                     }
                     catch (SerializationException e)
                     {
-                        DebugOutput.WriteLine("SerializationException in Soap Format (done): {0}", 1, e.Message);
+                        DebugOutput.WriteLine("SerializationException in Soap Format (done): {0}", DebugOutput.minimal, e.Message);
                         throw;
                     }
                     catch (Exception e)
                     {
-                        DebugOutput.WriteLine("ioException in Soap Format (done): {0}", 1, e.Message);
+                        DebugOutput.WriteLine("ioException in Soap Format (done): {0}", DebugOutput.minimal, e.Message);
                         throw;
                     }
                 }
@@ -150,10 +150,10 @@ namespace Com.HP.App.Device.Discovery
 
                             if (null != macAddress)
                             {
-                                DebugOutput.WriteLine("MAC address found in Binary file: {0}", 3, macAddress);
+                                DebugOutput.WriteLine("MAC address found in Binary file: {0}", DebugOutput.detailed, macAddress);
                                 if (IpAddress != string.Empty)
                                 {
-                                    DebugOutput.WriteLine("IP address found in Binary file: {0}", 3, IpAddress);
+                                    DebugOutput.WriteLine("IP address found in Binary file: {0}", DebugOutput.detailed, IpAddress);
                                     m_ipAddress = IpAddress;
                                 }
                                 m_macAddress = macAddress;
@@ -163,7 +163,7 @@ namespace Com.HP.App.Device.Discovery
                     }
                     catch (SerializationException e)
                     {
-                        DebugOutput.WriteLine("Failed to deserialize using Binary Formatter. Reason: {0}", 1, e.Message);
+                        DebugOutput.WriteLine("Failed to deserialize using Binary Formatter. Reason: {0}", DebugOutput.minimal, e.Message);
                         throw;
                     }
                 }
@@ -174,7 +174,7 @@ namespace Com.HP.App.Device.Discovery
         private string GetMacAddressFromLJServiceSettingsFile(string portName)
         {
             string ljServiceSettingsFile = GetLJServiceSettingsFile(portName, m_usingMock);
-            DebugOutput.WriteLine("LJ Service settings file for this printer: {0}", 3, ljServiceSettingsFile);
+            DebugOutput.WriteLine("LJ Service settings file for this printer: {0}", DebugOutput.detailed, ljServiceSettingsFile);
 
             string macAddress = "";
             if (File.Exists(ljServiceSettingsFile))
@@ -184,24 +184,24 @@ namespace Com.HP.App.Device.Discovery
                     macAddress = GetMacAddressFromBinaryLJServiceSettingsFile(ljServiceSettingsFile);
                 } catch (SerializationException e)
                 {
-                    DebugOutput.WriteLine("SerializationException getting MAC address from Binary file (try soap): {0}", 1, e.Message);
+                    DebugOutput.WriteLine("SerializationException getting MAC address from Binary file (try soap): {0}", DebugOutput.minimal, e.Message);
                     try
                     {
                         macAddress = GetMacAddressFromSoapLJServiceSettingsFile(ljServiceSettingsFile);
                     }
                     catch (SerializationException ex)
                     {
-                        DebugOutput.WriteLine("SerializationException getting MAC address from  Soap Format (done): {0}", 1, ex.Message);
+                        DebugOutput.WriteLine("SerializationException getting MAC address from  Soap Format (done): {0}", DebugOutput.minimal, ex.Message);
                     }
                     catch (Exception ex)
                     {
-                        DebugOutput.WriteLine("ioException getting MAC address from  Soap Format (done): {0}", 1, ex.Message);
+                        DebugOutput.WriteLine("ioException getting MAC address from  Soap Format (done): {0}", DebugOutput.minimal, ex.Message);
                     }
                 }
             }
             else
             {
-                DebugOutput.WriteLine("LJ Settings file not found: {0}", 1, ljServiceSettingsFile);
+                DebugOutput.WriteLine("LJ Settings file not found: {0}", DebugOutput.minimal, ljServiceSettingsFile);
             }
 
             return macAddress;
@@ -210,10 +210,10 @@ namespace Com.HP.App.Device.Discovery
         public string GetIpAddress(string printerFriendlyName)
         {
             // Retrieve the port that corresponds to this printer.
-            DebugOutput.WriteLine("Retrieving port for printer friendly name: {0}", 1, printerFriendlyName);
+            DebugOutput.WriteLine("Retrieving port for printer friendly name: {0}", DebugOutput.minimal, printerFriendlyName);
             string printerNameRegPath = Path.Combine(PrintersRegPath, printerFriendlyName);
             string portName = m_registry.ReadStringValue(RegistryHive.HKEY_LOCAL_MACHINE, printerNameRegPath, "Port");
-            DebugOutput.WriteLine("Port name: {0}", 3, portName);
+            DebugOutput.WriteLine("Port name: {0}", DebugOutput.detailed, portName);
 
             // First see if it is a port monitored by the monitor used by the HP LaserJet Professional Service.
 
@@ -231,7 +231,7 @@ namespace Com.HP.App.Device.Discovery
         {
             string ipAddress = "";
             string ljServiceSettingsFile = GetLJServiceSettingsFile(portName, m_usingMock);
-            DebugOutput.WriteLine("LJ Service settings file for this printer: {0}", 1, ljServiceSettingsFile);
+            DebugOutput.WriteLine("LJ Service settings file for this printer: {0}", DebugOutput.minimal, ljServiceSettingsFile);
 
             if (File.Exists(ljServiceSettingsFile))
             {
@@ -241,24 +241,24 @@ namespace Com.HP.App.Device.Discovery
                 }
                 catch (SerializationException e)
                 {
-                    DebugOutput.WriteLine("SerializationException in Binary Format (try soap): {0}", 1, e.Message);
+                    DebugOutput.WriteLine("SerializationException in Binary Format (try soap): {0}", DebugOutput.minimal, e.Message);
                     try
                     {
                         ipAddress = GetIpAddressFromSoapLJServiceSettingsFile(ljServiceSettingsFile);
                     }
                     catch(SerializationException ex)
                     {
-                        DebugOutput.WriteLine("SerializationException in Soap Format (done): {0}", 1, ex.Message);
+                        DebugOutput.WriteLine("SerializationException in Soap Format (done): {0}", DebugOutput.minimal, ex.Message);
                     }
                     catch (Exception ex)
                     {
-                        DebugOutput.WriteLine("ioException in Soap Format (done): {0}", 1, ex.Message);
+                        DebugOutput.WriteLine("ioException in Soap Format (done): {0}", DebugOutput.minimal, ex.Message);
                     }
                 }
             }
             else
             {
-                DebugOutput.WriteLine("LJ Settings file not found: {0}", 1, ljServiceSettingsFile);
+                DebugOutput.WriteLine("LJ Settings file not found: {0}", DebugOutput.minimal, ljServiceSettingsFile);
             }
 
             return ipAddress;
@@ -291,7 +291,7 @@ namespace Com.HP.App.Device.Discovery
                             ipAddress = settings.Adapter[0].IpAddress;
                             if (null != ipAddress)
                             {
-                                DebugOutput.WriteLine("IP address found in file: {0}", 3, ipAddress);
+                                DebugOutput.WriteLine("IP address found in file: {0}", DebugOutput.detailed, ipAddress);
                                 m_ipAddress = ipAddress;
                                 return ipAddress;
                             }
@@ -301,12 +301,12 @@ namespace Com.HP.App.Device.Discovery
             }
             catch (SerializationException e)
             {
-                DebugOutput.WriteLine("SerializationException Exception getting IP from Binary File: {0}", 1, e.Message);
+                DebugOutput.WriteLine("SerializationException Exception getting IP from Binary File: {0}", DebugOutput.minimal, e.Message);
                 throw;
             }
             catch (Exception ex)
             {
-                DebugOutput.WriteLine("I/O Exception: {0} getting IP from Binary File ", 1, ex.Message);
+                DebugOutput.WriteLine("I/O Exception: {0} getting IP from Binary File ", DebugOutput.minimal, ex.Message);
                 throw;
             }
             return ipAddress;
@@ -333,7 +333,7 @@ namespace Com.HP.App.Device.Discovery
                             ipAddress = (string)settings["IPAddress"];
                             if (null != ipAddress)
                             {
-                                DebugOutput.WriteLine("IP address found in SOAP file: {0}", 3, ipAddress);
+                                DebugOutput.WriteLine("IP address found in SOAP file: {0}", DebugOutput.detailed, ipAddress);
                                 return ipAddress;
                             }
                         }
@@ -342,7 +342,7 @@ namespace Com.HP.App.Device.Discovery
             }
             catch (Exception ex)
             {
-                DebugOutput.WriteLine("I/O Exception: {0} getting IP from Soap File", 1, ex.Message);
+                DebugOutput.WriteLine("I/O Exception: {0} getting IP from Soap File", DebugOutput.minimal, ex.Message);
                 throw;
             }
             return ipAddress;
@@ -385,11 +385,11 @@ namespace Com.HP.App.Device.Discovery
             string monitorPortKey = Path.Combine(HPPortMonitorRegPath, portName);
             string macAddress = m_registry.ReadStringValue(RegistryHive.HKEY_LOCAL_MACHINE, monitorPortKey, "HWAddress");
 
-            DebugOutput.WriteLine("MAC address using HWAddress: {0}", 3, macAddress);
+            DebugOutput.WriteLine("MAC address using HWAddress: {0}", DebugOutput.detailed, macAddress);
             if (String.IsNullOrEmpty(macAddress))
             {
                 macAddress = m_registry.ReadStringValue(RegistryHive.HKEY_LOCAL_MACHINE, monitorPortKey, "DeviceGUID");
-                DebugOutput.WriteLine("MAC address using DeviceGUID: {0}", 3, macAddress);
+                DebugOutput.WriteLine("MAC address using DeviceGUID: {0}", DebugOutput.detailed, macAddress);
                 if (String.IsNullOrEmpty(macAddress))
                 {
                     macAddress = null; // just to clearly indicate MAC address not found not an empty string
@@ -403,11 +403,11 @@ namespace Com.HP.App.Device.Discovery
             string monitorPortKey = Path.Combine(MSPortMonitorRegPath, portName);
             string macAddress = m_registry.ReadStringValue(RegistryHive.HKEY_LOCAL_MACHINE, monitorPortKey, "HWAddress");
 
-            DebugOutput.WriteLine("MAC address using HWAddress: {0}", 3, macAddress);
+            DebugOutput.WriteLine("MAC address using HWAddress: {0}", DebugOutput.detailed, macAddress);
             if (String.IsNullOrEmpty(macAddress))
             {
                 macAddress = m_registry.ReadStringValue(RegistryHive.HKEY_LOCAL_MACHINE, monitorPortKey, "DeviceGUID");
-                DebugOutput.WriteLine("MAC address using DeviceGUID: {0}", 3, macAddress);
+                DebugOutput.WriteLine("MAC address using DeviceGUID: {0}", DebugOutput.detailed, macAddress);
                 if (String.IsNullOrEmpty(macAddress))
                 {
                     macAddress = null; // just to clearly indicate MAC address not found not an empty string
