@@ -143,7 +143,7 @@ namespace Com.HP.App.Device.Discovery
                         BinaryFormatter formatter = new BinaryFormatter();
                         formatter.Binder = new UseAdapterInThisAssembly();
                         Adapters settings = (Adapters)formatter.Deserialize(settingsFileStream);
-                        if (settings != null && settings != null && settings.Adapter.Count > 0)
+                        if (settings != null && settings.Adapter.Count > 0)
                         {
                             string IpAddress = settings.Adapter[0].IpAddress;
                             macAddress = settings.Adapter[0].MacAddress;
@@ -217,7 +217,7 @@ namespace Com.HP.App.Device.Discovery
 
             // First see if it is a port monitored by the monitor used by the HP LaserJet Professional Service.
 
-            return GetIpAddressFromLJServiceSettingsFile(portName); ;
+            return GetIpAddressFromLJServiceSettingsFile(portName);
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace Com.HP.App.Device.Discovery
                         BinaryFormatter formatter = new BinaryFormatter();
                         formatter.Binder = new UseAdapterInThisAssembly();
                         Adapters settings = (Adapters)formatter.Deserialize(settingsFileStream);
-                        if (settings != null && settings != null && settings.Adapter.Count > 0)
+                        if (settings != null && settings.Adapter.Count > 0)
                         {
                             ipAddress = settings.Adapter[0].IpAddress;
                             if (null != ipAddress)

@@ -54,7 +54,7 @@ namespace Com.HP.App.Device.Discovery
                 // Startup NetSDI
                 err = m_rBacabod.Startup(true);
 
-                if (err != 0)
+                if (err != SDIERR.SDI_SUCCESS)
                 {
                     DebugOutput.WriteLine("Startup failure. {0}", VerbosityLevel.Error, err);
                     return null;
@@ -62,7 +62,7 @@ namespace Com.HP.App.Device.Discovery
 
                 // Discover MAC, search for device by MAC address
                 err = m_rBacabod.DiscoverMAC(macAddress, null, IntPtr.Zero, IntPtr.Zero);
-                if (err != 0)
+                if (err != SDIERR.SDI_SUCCESS)
                 {
                     DebugOutput.WriteLine("DiscoverMAC failure. {0}", VerbosityLevel.Error, err);
                     // Every early return after a successful Startup calls Shutdown itself, because
@@ -74,7 +74,7 @@ namespace Com.HP.App.Device.Discovery
                 // Get device count
                 int numDevices = 0;
                 err = m_rBacabod.GetNumDiscoveredDevices(out numDevices);
-                if (err != 0)
+                if (err != SDIERR.SDI_SUCCESS)
                 {
                     DebugOutput.WriteLine("GetNumDiscoveredDevices failure. {0}", VerbosityLevel.Error, err);
                     m_rBacabod.Shutdown(true);
@@ -110,7 +110,7 @@ namespace Com.HP.App.Device.Discovery
                         // filled by the second call.
                         StringBuilder ipAddressSb = new StringBuilder((int)numCopied);
                         err = m_rBacabod.GetIPAddress(0, ipAddressSb, bufLength, out numCopied);
-                        if (err != 0)
+                        if (err != SDIERR.SDI_SUCCESS)
                         {
                             DebugOutput.WriteLine("GetIPAddress failure. {0}", VerbosityLevel.Error, err);
                             m_rBacabod.Shutdown(true);
@@ -146,7 +146,7 @@ namespace Com.HP.App.Device.Discovery
                             uint bufLength = numAvailable * 46;
                             StringBuilder ipAddressSb = new StringBuilder((int)bufLength);
                             err = m_rBacabod.GetIPv6Addresses(0, ipAddressSb, bufLength, out numAvailable, out numCopied);
-                            if (err != 0)
+                            if (err != SDIERR.SDI_SUCCESS)
                             {
                                 DebugOutput.WriteLine("GetIPv6Addresses failure. {0}", VerbosityLevel.Error, err);
                                 m_rBacabod.Shutdown(true);
@@ -159,7 +159,7 @@ namespace Com.HP.App.Device.Discovery
                                 // The IPv6 result is taken as space-separated and only the first
                                 // entry is used; Split always returns at least one element, so the
                                 // else branch is never taken.
-                                List<string> ipAddresses = new List<string>((ipAddressesString.Split(' ')));
+                                List<string> ipAddresses = new List<string>(ipAddressesString.Split(' '));
                                 if (ipAddresses.Count > 0)
                                 {
                                     ipAddress = ipAddresses[0];
