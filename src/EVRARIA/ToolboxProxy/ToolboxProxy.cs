@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Com.HP.App.HPTools.Registry;
-using Com.HP.App.HPTools.LogTools;
 using Com.HP.App.Device.Discovery;
 using HPTools = Com.HP.App.HPTools;
 
@@ -162,7 +161,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                         }
                         else if (!scrubbedPercent.EndsWith("]"))
                         {
-                            scrubbedPercent = @scrubbedPercent + "]";
+                            scrubbedPercent = scrubbedPercent + "]";
                         }
 
                         finalURL = finalURL + scrubbedPercent;
@@ -226,7 +225,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
             HPTools.HPDebug.DebugOutput.WriteLine("      : device.ProductSerialNumber {0}", 5, device.ProductSerialNumber);
 
             // The registry reader gets no logger, so its own messages are dropped.
-            RegistryImpl regimpl = new RegistryImpl((ILogger)null);
+            RegistryImpl regimpl = new RegistryImpl(null);
             uint cacheSetting = 0;
             try
             {
@@ -270,9 +269,9 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                     if ((returnAdd == null)||(returnAdd == string.Empty))
                     {
                         //no cached ipaddress found.. discover again to get an ip address for display
-                        IRBacabod _irb = new RBacabodMarshaller();
-                        IDeviceDiscovery _dd = new DeviceDiscovery(_irb);
-                        returnAdd = _dd.GetIPAddress(deviceMacAddress);
+                        IRBacabod rBacabod = new RBacabodMarshaller();
+                        IDeviceDiscovery deviceDiscovery = new DeviceDiscovery(rBacabod);
+                        returnAdd = deviceDiscovery.GetIPAddress(deviceMacAddress);
 
                         // Only a null discovery result falls back to the friendly-name lookup; an
                         // empty string goes on to the default-address fallback below.
