@@ -416,7 +416,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 			}
 			if (_productsDirectory == string.Empty)
 			{
-				string productdir = (string) Preferences.GetValue(@"ProductsDirectory");
+				string productdir = Preferences.GetValue(@"ProductsDirectory");
 				if (productdir == string.Empty)
 				{
 					_initialPageRequest = INITIAL_PAGE_REQUEST;
@@ -735,10 +735,9 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 		{
 			string ppUri = uri;
 			string masterFolder = _masterFolder;
-			if (!masterFolder.EndsWith(@Path.DirectorySeparatorChar.ToString()))
+			if (!masterFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
-				string mfold = @Path.DirectorySeparatorChar.ToString();
-				masterFolder += mfold;
+				masterFolder += Path.DirectorySeparatorChar.ToString();
 			}
 
 			string masterFolder2 = masterFolder;
@@ -798,11 +797,9 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 		{
 			string file = uri;
             
-			string folderUri = _masterFolder;
-			if (!folderUri.EndsWith(@Path.DirectorySeparatorChar.ToString()))
+			if (!_masterFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
-				char PATH_SEPARATOR = @Path.DirectorySeparatorChar;
-				_masterFolder = _masterFolder + PATH_SEPARATOR.ToString();
+				_masterFolder = _masterFolder + Path.DirectorySeparatorChar.ToString();
 			}
 			if (file.Contains(_masterFolder))
 			{
@@ -1206,7 +1203,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 				foreach (string uri in p.Links)
 				{
 					string href= string.Empty;
-					if (uri.StartsWith(@HPDEVICE))
+					if (uri.StartsWith(HPDEVICE))
 					{
 						href = uri;
 					}
@@ -1257,7 +1254,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 							foreach (string img in cp.Images)
 							{
 								string imgUri = string.Empty;
-								if (img.StartsWith(@HPDEVICE))
+								if (img.StartsWith(HPDEVICE))
 								{
 									imgUri = img;
 								}
@@ -1296,7 +1293,7 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 				foreach (string reference in p.References)
 				{
 					string refcssimgs= string.Empty;
-					if ((!reference.StartsWith(@HTTP)) && ( !reference.StartsWith(@HTTPS)))
+					if ((!reference.StartsWith(HTTP)) && ( !reference.StartsWith(HTTPS)))
 					{
 						refcssimgs = HPDEVICE + reference;
 						DebugOutput.WriteLine("ParseWebPages ::        Reference (No GET) : {0}", DebugOutput.verbose, new object[] {refcssimgs});
@@ -1314,11 +1311,9 @@ namespace Com.HP.EVRARIA.ToolboxProxy
 		{
 			string uri = filename;
 
-			string folderUri = _masterFolder;
-			if (!folderUri.EndsWith(@Path.DirectorySeparatorChar.ToString()))
+			if (!_masterFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
-				char PATH_SEPARATOR = @Path.DirectorySeparatorChar;
-				_masterFolder = _masterFolder + PATH_SEPARATOR.ToString();
+				_masterFolder = _masterFolder + Path.DirectorySeparatorChar.ToString();
 			}
 			if (uri.Contains(_masterFolder))
 			{
