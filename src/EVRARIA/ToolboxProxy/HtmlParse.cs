@@ -30,9 +30,6 @@ namespace Com.HP.EVRARIA.ToolboxProxy
             // which may be empty or only partly filled.
             try
             {
-                _links = null; 
-                _references = null;
-
                 _links = new ArrayList();
                 _references = new ArrayList();
 
@@ -305,13 +302,12 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                             string imgTag = "<img src=";
                             // Each pass cuts the text just past the match, so the loop ends once
                             // no "<img src=" remains.
-                            while (tempHtml.Contains("<img src="))
+                            while (tempHtml.Contains(imgTag))
                             {
-                                int idxImg = tempHtml.IndexOf("<img src=");
+                                int idxImg = tempHtml.IndexOf(imgTag);
                                 idxImg = idxImg + imgTag.Length;
                                 
-                                string tempImg = tempHtml.Substring(idxImg);
-                                tempHtml = tempImg;
+                                tempHtml = tempHtml.Substring(idxImg);
 
                                 string tempImgFilename = string.Empty;
 
@@ -354,13 +350,12 @@ namespace Com.HP.EVRARIA.ToolboxProxy
                             // Looks for an escaped quote inside script string literals, as in "<a
                             // href=\"x.html\">"; the backslash is part of the tag searched for.
                             string refTag = "<a href=\\";
-                            while (tempHtml.Contains("<a href=\\"))
+                            while (tempHtml.Contains(refTag))
                             {
-                                int idxRef = tempHtml.IndexOf("<a href=\\");    
+                                int idxRef = tempHtml.IndexOf(refTag);
                                 idxRef = idxRef + refTag.Length;
                                 
-                                string tempRef = tempHtml.Substring(idxRef);
-                                tempHtml = tempRef;
+                                tempHtml = tempHtml.Substring(idxRef);
 
                                 string tempRefFilename = string.Empty;
                                 
