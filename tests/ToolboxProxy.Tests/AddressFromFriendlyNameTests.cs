@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Serialization.Formatters.Soap;
 using Com.HP.App.Device.Discovery;
-using Com.HP.App.HPTools.LogTools;
 using Com.HP.App.HPTools.Registry;
 using Microsoft.Win32;
 using Xunit;
@@ -80,7 +79,7 @@ namespace ToolboxProxy.Tests
 
         private static AddressFromFriendlyName CreateMock()
         {
-            AddressFromFriendlyName afn = new AddressFromFriendlyName(new RegistryImpl((ILogger)null));
+            AddressFromFriendlyName afn = new AddressFromFriendlyName(new RegistryImpl(null));
             afn.UsingMock = true;
             return afn;
         }

@@ -4,7 +4,6 @@ using System.IO;
 using Com.HP.App.HPToolkit;
 using Com.HP.App.HPToolkit.HPDevice;
 using Com.HP.App.HPTools.HPDebug;
-using Com.HP.App.HPTools.LogTools;
 using Com.HP.App.HPTools.Registry;
 
 namespace Com.HP.EVRARIA.InstanceFinderLib
@@ -20,7 +19,7 @@ namespace Com.HP.EVRARIA.InstanceFinderLib
         private readonly string HPPortMonitorRegPath = @"System\CurrentControlSet\Control\Print\Monitors\HP Standard TCP/IP Port\Ports";
         private readonly string MSPortMonitorRegPath = @"System\CurrentControlSet\Control\Print\Monitors\Standard TCP/IP Port\Ports";
 
-        private readonly IRegistry m_registry = new RegistryImpl((ILogger)null);
+        private readonly IRegistry m_registry = new RegistryImpl(null);
         private readonly IEnumerateClientDeviceList m_ecd;
         private readonly List<ClientDevice> m_devices = new List<ClientDevice>();
 
